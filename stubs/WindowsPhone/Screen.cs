@@ -2,7 +2,7 @@
 // a person types (DESIGN 3.7).
 using System;
 
-namespace Microsoft.Phone
+namespace PhoneStandIn
 {
     public static class Screen
     {
