@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using CardsWithMe.Validator;
 
 namespace CardsWithMe
 {

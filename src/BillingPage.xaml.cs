@@ -5,7 +5,6 @@ using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Tasks;
-using CardsWithMe.Resources;
 
 namespace CardsWithMe
 {
