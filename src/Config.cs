@@ -5,6 +5,7 @@ namespace CardsWithMe
     public static class Config
     {
         public const bool Staging = false;
-        public static readonly String ServerUrl = "https://walletserver.example";
+        // CWM_SERVER_URL points the app at another server (the replacement in stubs/WalletServer).
+        public static readonly String ServerUrl = Environment.GetEnvironmentVariable("CWM_SERVER_URL") ?? "https://walletserver.example";
     }
 }

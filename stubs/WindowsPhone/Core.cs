@@ -347,7 +347,7 @@ namespace System.Windows.Data
         readonly object _target;
         readonly PropertyInfo _property;
         readonly Binding _binding;
-        readonly List<INotifyPropertyChanged> _watched = new List<INotifyPropertyChanged>();
+        readonly List<KeyValuePair<INotifyPropertyChanged, string>> _watched = new List<KeyValuePair<INotifyPropertyChanged, string>>();
 
         internal BindingExpression(FrameworkElement element, object target, PropertyInfo property, Binding binding)
         {
@@ -358,17 +358,20 @@ namespace System.Windows.Data
             element.Bindings.Add(this);
         }
 
-        void OnChanged(object sender, PropertyChangedEventArgs e) { Update(); }
+        void OnChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (string.IsNullOrEmpty(e.PropertyName) || _watched.Any(w => w.Key == sender && w.Value == e.PropertyName)) Update();
+        }
 
         internal void Update()
         {
-            foreach (var w in _watched) w.PropertyChanged -= OnChanged;
+            foreach (var w in _watched) w.Key.PropertyChanged -= OnChanged;
             _watched.Clear();
             object value = _binding.Source ?? _element.DataContext;
             foreach (var part in (_binding.Path ?? "").Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 if (value == null) break;
-                if (value is INotifyPropertyChanged n) { n.PropertyChanged += OnChanged; _watched.Add(n); }
+                if (value is INotifyPropertyChanged n) { n.PropertyChanged += OnChanged; _watched.Add(new KeyValuePair<INotifyPropertyChanged, string>(n, part)); }
                 value = value.GetType().GetProperty(part)?.GetValue(value);
             }
             if (_binding.Converter != null)

@@ -183,7 +183,7 @@ namespace PhoneStandIn
         {
             Print("page: " + Frame.CurrentSource?.OriginalString);
             if (page == null) return;
-            foreach (var e in page.Descendants().Where(e => !(e.Parent is ItemsControl)))
+            foreach (var e in page.Descendants().Where(e => !Inside<ItemsControl>(e.Parent, page) && !Inside<UserControl>(e.Parent, page)))
             {
                 var text = Describe(e);
                 if (e.Name == null && text == null) continue;
@@ -201,10 +201,18 @@ namespace PhoneStandIn
             Print("  menu: " + string.Join(" | ", bar.MenuItems.Select(m => m.Text)));
         }
 
+        // Inside an element of that kind (a nested user control, an item) below the page.
+        static bool Inside<T>(FrameworkElement e, FrameworkElement page)
+        {
+            for (; e != null && e != page; e = e.Parent) if (e is T) return true;
+            return false;
+        }
+
         static string Describe(FrameworkElement e)
         {
             switch (e)
             {
+                case UserControl u: return u.Descendants().OfType<Image>().Select(Describe).FirstOrDefault();
                 case TextBlock t: return t.Text == null ? null : "\"" + t.Text + "\"";
                 case TextBox t: return "\"" + t.Text + "\"";
                 case PasswordBox p: return "\"" + new string('*', p.Password.Length) + "\"";

@@ -73,7 +73,7 @@ namespace System.Windows.Markup
                 if (attribute.IsNamespaceDeclaration || an == X + "Class" || an == X + "Key") continue;
                 if (an == X + "Name" || an.LocalName == "Name")
                 {
-                    if (element != null) element.Name = attribute.Value;
+                    if (element != null && obj != context.Root) element.Name = attribute.Value;
                     if (context.Scope != null) context.Scope.NameScope[attribute.Value] = obj;
                     if (obj is Storyboard sb) sb.Scope = context.Scope;
                     continue;
