@@ -110,7 +110,7 @@ namespace System.Windows.Media.Imaging
             {
                 using (SKCodec codec = SKCodec.Create(new SKMemoryStream(image.Bytes)))
                     return codec == null ? "unreadable " + image.Bytes.Length + " bytes"
-                        : codec.EncodedFormat.ToString().ToLowerInvariant() + " " + codec.Info.Width + "x" + codec.Info.Height;
+                        : codec.EncodedFormat.ToString().ToLowerInvariant() + " " + codec.Info.Width + "x" + codec.Info.Height + " " + image.Bytes.Length + " bytes";
             }
             return image.UriSource != null ? "file " + image.UriSource.OriginalString : "empty";
         }
