@@ -1,10 +1,12 @@
 // The test's phone: one App for the whole run, on its own XDG_DATA_HOME, talking to the server
 // replacement started in-process on loopback; commands go through the screen as a person types them.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Threading;
 using CardsWithMe;
@@ -28,6 +30,7 @@ namespace CardsWithMe.Tests
         internal static void Start()
         {
             Directory.CreateDirectory(DataHome);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(DataHome, true);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             Server = WalletServer.WalletServerApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
             Server.StartAsync().Wait();
@@ -48,11 +51,14 @@ namespace CardsWithMe.Tests
         public static bool Until(Func<bool> condition, int milliseconds = 10000) { return Dispatcher.Current.RunUntil(condition, milliseconds); }
 
         // Runs screen commands; answers are the lines that prompts (message boxes, camera) read.
+        // Answers no prompt read are dropped.
         public static List<string> Do(string commands, params string[] answers)
         {
             Screen.Type(answers);
             int from = Screen.Log.Count;
             foreach (var line in commands.Split('\n')) Screen.Execute(line);
+            var input = (BlockingCollection<string>)typeof(Screen).GetField("_input", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            while (input.TryTake(out _)) { }
             return Screen.Log.Skip(from).ToList();
         }
 
