@@ -47,7 +47,7 @@ namespace CardsWithMe
 		{
 			D.Func(Name);
 			CreateRequest(url);
-			ThreadPool.QueueUserWorkItem(WriteUploadFile, this);
+			Helper.Dispatcher.BeginInvoke(WriteUploadFile, this);
 		}
 		
 		public void Revive(BackgroundTransferRequest request)
@@ -131,7 +131,7 @@ namespace CardsWithMe
 					throw _request.TransferError;
 				}
 				
-				ThreadPool.QueueUserWorkItem(HandleDownloadFile, this);
+				Helper.Dispatcher.BeginInvoke(HandleDownloadFile, this);
 			}
 			catch (Exception error)
 			{
