@@ -22,6 +22,7 @@ namespace PhoneStandIn
         static BlockingCollection<string> _input = new BlockingCollection<string>();
         internal static readonly List<string> Log = new List<string>();
         internal static bool Echo;
+        internal static int AskTimeout = Timeout.Infinite; // a test's prompts get no answer after this
 
         static PhoneApplicationFrame Frame { get { return (PhoneApplicationFrame)Application.Current.GetType().GetProperty("RootFrame").GetValue(Application.Current); } }
 
@@ -36,7 +37,7 @@ namespace PhoneStandIn
         {
             Print(prompt);
             string line;
-            try { line = _input.Take(); }
+            try { if (!_input.TryTake(out line, AskTimeout)) return null; }
             catch (InvalidOperationException) { return null; }
             if (Echo) Print("> " + line);
             return line;

@@ -114,6 +114,14 @@ namespace Microsoft.Phone.BackgroundTransfer
                     return;
                 request.Removed = true;
                 request.Cancel.Cancel();
+                // An unfinished request ends as cancelled: Completed, with its error.
+                if (request.TransferStatus != TransferStatus.Completed)
+                    Screen.Post(() =>
+                    {
+                        request.TransferError = new OperationCanceledException("The transfer was cancelled.");
+                        request.TransferStatus = TransferStatus.Completed;
+                        request.RaiseStatusChanged();
+                    });
                 IsolatedStorageFile store = Store;
                 if (store.FileExists(request.File))
                     store.DeleteFile(request.File);

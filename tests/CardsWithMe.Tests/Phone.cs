@@ -29,6 +29,7 @@ namespace CardsWithMe.Tests
         [ModuleInitializer]
         internal static void Start()
         {
+            Screen.AskTimeout = 10000;
             Directory.CreateDirectory(DataHome);
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(DataHome, true);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
