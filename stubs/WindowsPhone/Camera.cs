@@ -10,7 +10,7 @@ using SkiaSharp;
 
 namespace Microsoft.Phone.Tasks
 {
-    public enum TaskResult { OK, Cancel, None }
+    public enum TaskResult { OK, Cancel }
 
     public class PhotoResult : EventArgs
     {
@@ -55,7 +55,7 @@ namespace Microsoft.Phone.Tasks
 
 namespace Microsoft.Devices
 {
-    public enum FlashMode { On, Off, Auto, RedEyeReduction }
+    public enum FlashMode { Off, On }
 
     public class CameraOperationCompletedEventArgs : EventArgs
     {

@@ -15,7 +15,7 @@ using System.Xml.Linq;
 
 namespace System.Data.Linq.Mapping
 {
-    public enum AutoSync { Default, Always, Never, OnInsert, OnUpdate }
+    public enum AutoSync { Default, OnInsert }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class TableAttribute : Attribute { }

@@ -14,7 +14,7 @@ namespace System.Windows.Media
 
 namespace System.Windows.Media.Imaging
 {
-    public enum BitmapCreateOptions { None, DelayCreation, BackgroundCreation }
+    public enum BitmapCreateOptions { None, BackgroundCreation }
 
     // Keeps what it was given: a URI, or the bytes of the picture.
     public class BitmapImage : ImageSource

@@ -75,9 +75,9 @@ namespace Microsoft.Phone.Controls
         public bool Handled { get; set; }
     }
 
-    public enum SupportedPageOrientation { Portrait, Landscape, PortraitOrLandscape }
+    public enum SupportedPageOrientation { Portrait, Landscape }
 
-    public enum PageOrientation { None, Portrait, Landscape, PortraitUp, PortraitDown, LandscapeLeft, LandscapeRight }
+    public enum PageOrientation { Portrait, LandscapeLeft }
 
     public class PhoneApplicationPage : Page
     {

@@ -14,7 +14,7 @@ using PhoneStandIn;
 
 namespace Microsoft.Phone.BackgroundTransfer
 {
-    public enum TransferPreferences { None, AllowCellular, AllowBattery, AllowCellularAndBattery }
+    public enum TransferPreferences { None, AllowCellularAndBattery }
 
     public enum TransferStatus { None, Waiting, Transferring, Completed }
 
