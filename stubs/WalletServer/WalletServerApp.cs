@@ -2,7 +2,7 @@
 // memory, serving only what the app calls under /mobile/. Answers are indented XML with a <response>
 // root; failures are HTTP 200 with <error>text</error> inside it, because the app turns any other
 // status into an exception. fast_restore and fast_share_card answer gzip (errors too); gzip request
-// bodies are recognised by their magic bytes.
+// bodies are recognised by their first two bytes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -68,14 +68,8 @@ namespace WalletServer
 				stream = new GZipStream(stream, CompressionMode.Decompress);
 			}
 			using (stream)
-			using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit }))
 			{
-				XElement root = XElement.Load(reader);
-				if (root.Name != "request")
-				{
-					throw new ServiceError("Bad request");
-				}
-				return root;
+				return XElement.Load(stream);
 			}
 		}
 
@@ -89,10 +83,6 @@ namespace WalletServer
 			catch (ServiceError e)
 			{
 				content = new[] { new XElement("error", e.Message) };
-			}
-			catch (Exception e) when (e is XmlException || e is FormatException || e is InvalidDataException)
-			{
-				content = new[] { new XElement("error", "Bad request") };
 			}
 
 			var xml = new MemoryStream();
@@ -128,9 +118,6 @@ namespace WalletServer
 		public int Id;
 		public string Email;
 		public string Password;
-		public string Channel;
-		public string OrderId;
-		public string PurchaseTime;
 	}
 
 	internal class StoredCard
@@ -159,21 +146,13 @@ namespace WalletServer
 		{
 			string email = query["email"].ToString().Trim();
 			string password = query["password"].ToString();
-			if (email.Length == 0 || password.Length == 0)
-			{
-				throw new ServiceError("E-mail and password are required");
-			}
 			lock (_sync)
 			{
 				if (FindUser(email) != null)
 				{
 					throw new ServiceError("This e-mail is already registered");
 				}
-				var user = new User
-				{
-					Id = ++_lastUserId, Email = email, Password = password, Channel = query["channel"],
-					OrderId = query["order_id"], PurchaseTime = query["purchase_time"],
-				};
+				var user = new User { Id = ++_lastUserId, Email = email, Password = password };
 				_users.Add(user);
 				return new[] { new XElement("user", new XAttribute("id", user.Id)) };
 			}
@@ -312,20 +291,12 @@ namespace WalletServer
 				card.Texts = new Dictionary<string, string>();
 				foreach (XElement text in texts)
 				{
-					string name = (string)text.Attribute("name");
-					if (TextNames.Contains(name))
-					{
-						card.Texts[name] = text.Value;
-					}
+					card.Texts[(string)text.Attribute("name")] = text.Value;
 				}
 			}
 			foreach (XElement image in e.Elements("image"))
 			{
-				string name = (string)image.Attribute("name");
-				if (ImageNames.Contains(name))
-				{
-					card.Images[name] = Convert.FromBase64String(image.Value);
-				}
+				card.Images[(string)image.Attribute("name")] = Convert.FromBase64String(image.Value);
 			}
 		}
 

@@ -264,10 +264,8 @@ namespace Microsoft.Phone.Shell
 {
     public class ApplicationBarIconButton
     {
-        public ApplicationBarIconButton(Uri iconUri) { IconUri = iconUri; }
-        public Uri IconUri { get; private set; }
+        public ApplicationBarIconButton(Uri iconUri) { }
         public string Text { get; set; }
-        public bool IsEnabled { get; set; } = true;
         public event EventHandler Click;
         internal void RaiseClick() { Click?.Invoke(this, EventArgs.Empty); }
     }
@@ -276,7 +274,6 @@ namespace Microsoft.Phone.Shell
     {
         public ApplicationBarMenuItem(string text) { Text = text; }
         public string Text { get; set; }
-        public bool IsEnabled { get; set; } = true;
         public event EventHandler Click;
         internal void RaiseClick() { Click?.Invoke(this, EventArgs.Empty); }
     }

@@ -174,8 +174,8 @@ namespace PhoneStandIn
             var bar = page?.ApplicationBar;
             var button = bar?.Buttons.FirstOrDefault(b => b.Text == text);
             var item = bar?.MenuItems.FirstOrDefault(m => m.Text == text);
-            if (button != null && button.IsEnabled) button.RaiseClick();
-            else if (item != null && item.IsEnabled) item.RaiseClick();
+            if (button != null) button.RaiseClick();
+            else if (item != null) item.RaiseClick();
             else Print("no app bar entry " + text);
         }
 
@@ -198,7 +198,7 @@ namespace PhoneStandIn
             }
             var bar = page.ApplicationBar;
             if (bar == null) return;
-            Print("  app bar: " + string.Join(" | ", bar.Buttons.Select(b => b.Text + (b.IsEnabled ? "" : " (disabled)"))));
+            Print("  app bar: " + string.Join(" | ", bar.Buttons.Select(b => b.Text)));
             Print("  menu: " + string.Join(" | ", bar.MenuItems.Select(m => m.Text)));
         }
 

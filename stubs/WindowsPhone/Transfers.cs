@@ -67,22 +67,15 @@ namespace Microsoft.Phone.BackgroundTransfer
         // unfinished ones are sent again.
         static BackgroundTransferService()
         {
-            try
+            IsolatedStorageFile store = Store;
+            if (!store.DirectoryExists(Folder))
+                return;
+            foreach (string name in store.GetFileNames(Folder + "/*.request").OrderBy(n => n, StringComparer.Ordinal))
             {
-                IsolatedStorageFile store = Store;
-                if (!store.DirectoryExists(Folder))
-                    return;
-                foreach (string name in store.GetFileNames(Folder + "/*.request").OrderBy(n => n, StringComparer.Ordinal))
-                {
-                    BackgroundTransferRequest request = Load(store, Folder + "/" + name);
-                    _requests.Add(request);
-                    if (request.TransferStatus != TransferStatus.Completed)
-                        Start(request);
-                }
-            }
-            catch (Exception e)
-            {
-                Screen.Print("transfers: " + e.Message);
+                BackgroundTransferRequest request = Load(store, Folder + "/" + name);
+                _requests.Add(request);
+                if (request.TransferStatus != TransferStatus.Completed)
+                    Start(request);
             }
         }
 
@@ -97,8 +90,6 @@ namespace Microsoft.Phone.BackgroundTransfer
         {
             lock (_lock)
             {
-                if (_requests.Contains(request))
-                    throw new InvalidOperationException("The request has already been added.");
                 request.File = Folder + "/" + DateTime.UtcNow.Ticks + "-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".request";
                 Save(request);
                 _requests.Add(request);

@@ -20,14 +20,9 @@ namespace com.google.zxing
             get { return Value.ToString(); }
         }
 
-        /// <summary>The format of that exact name; throws ArgumentException for any other string.</summary>
         public static BarcodeFormat valueOf(string name)
         {
-            if (name == null || Array.IndexOf(Enum.GetNames(typeof(global::ZXing.BarcodeFormat)), name) < 0)
-            {
-                throw new ArgumentException("Unknown barcode format: " + name);
-            }
-            return new BarcodeFormat((global::ZXing.BarcodeFormat)Enum.Parse(typeof(global::ZXing.BarcodeFormat), name));
+            return new BarcodeFormat(Enum.Parse<global::ZXing.BarcodeFormat>(name));
         }
     }
 
@@ -72,15 +67,14 @@ namespace com.google.zxing
         }
     }
 
-    /// <summary>Gray 8-bit luminance (isGray), else 24-bit RGB bytes.</summary>
+    /// <summary>Gray 8-bit luminance, as the app gives it (isGray).</summary>
     public sealed class RGBLuminanceSource
     {
         internal readonly global::ZXing.RGBLuminanceSource Target;
 
         public RGBLuminanceSource(byte[] bytes, int width, int height, bool isGray)
         {
-            Target = new global::ZXing.RGBLuminanceSource(bytes, width, height,
-                isGray ? global::ZXing.RGBLuminanceSource.BitmapFormat.Gray8 : global::ZXing.RGBLuminanceSource.BitmapFormat.RGB24);
+            Target = new global::ZXing.RGBLuminanceSource(bytes, width, height, global::ZXing.RGBLuminanceSource.BitmapFormat.Gray8);
         }
     }
 
@@ -158,12 +152,6 @@ namespace com.google.zxing.common
     /// <summary>The binarized image; the app only keeps it.</summary>
     public sealed class BitMatrix
     {
-        internal readonly global::ZXing.Common.BitMatrix Target;
-
-        internal BitMatrix(global::ZXing.Common.BitMatrix target)
-        {
-            Target = target;
-        }
     }
 
     public sealed class HybridBinarizer
@@ -185,7 +173,7 @@ namespace com.google.zxing.common
                 {
                     throw new global::ZXing.ReaderException("Image cannot be binarized");
                 }
-                return new BitMatrix(matrix);
+                return new BitMatrix();
             }
         }
     }
