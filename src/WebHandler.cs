@@ -26,7 +26,12 @@ namespace CardsWithMe {
 			D.Func();
 			string errorTxt = "";
 			using (XmlReader reader = XmlReader.Create(stream)) {
-				while (reader.Read()) {
+				// A node that reading an element's content has moved the reader onto is handled
+				// before the next Read, so an element right after another one is not skipped.
+				IXmlLineInfo position = (IXmlLineInfo) reader;
+				bool moved = false;
+				while (moved || reader.Read()) {
+					int line = position.LineNumber, column = position.LinePosition;
 					if (reader.NodeType == XmlNodeType.Element) {
 						if (reader.Name == "error") {
 							if (errorTxt.Length != 0)
@@ -37,10 +42,10 @@ namespace CardsWithMe {
 						} else {
 							ParseElement(reader);
 						}
-					}
-					if (reader.NodeType == XmlNodeType.EndElement) {
+					} else if (reader.NodeType == XmlNodeType.EndElement) {
 						ParseElementEnd(reader);
 					}
+					moved = line != position.LineNumber || column != position.LinePosition;
 				}
 			}
 			if(errorTxt.Length!=0) {

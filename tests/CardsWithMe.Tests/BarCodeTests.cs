@@ -3,6 +3,7 @@
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Text;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Xml.Linq;
@@ -158,6 +159,10 @@ namespace CardsWithMe.Tests
             Assert.NotEqual(key, card.ShareKey);
             Assert.Contains(Rows(), r => r.Id == card.Id && r.Name == name);
             Phone.Do("hold coverFlow 0 delete", "ok");
+
+            // A shared card written with no whitespace between its texts keeps all of them.
+            new ShareCardHandler(null).Parse(new MemoryStream(Encoding.UTF8.GetBytes("<response><card><text name=\"name\">A</text><text name=\"number\">B</text></card></response>")));
+            Assert.Equal(("A", "B"), (ShareCardModel.Instance.Card.Name, ShareCardModel.Instance.Card.Number));
         }
 
         [Fact]

@@ -38,6 +38,9 @@ namespace CardsWithMe.Tests
             Printed(mark, Error("Wrong e-mail or password"));
             Assert.Equal(SignInPage, Phone.PagePath);
             Assert.False(UserModel.Instance.IsSignedIn);
+            // An answer written with no whitespace between its elements loses none of them.
+            var compact = new MemoryStream(Encoding.UTF8.GetBytes("<response><error>Wrong e-mail</error><error>or password</error></response>"));
+            Assert.Equal("Wrong e-mail\nor password", Assert.Throws<WebHandlerException>(() => new SignInHandler(null).Parse(compact)).Message);
 
             SignIn(user);
             Assert.Equal(user.Email, Element<TextBlock>("signedInAsTextBlock").Text);
