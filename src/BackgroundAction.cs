@@ -109,6 +109,11 @@ namespace CardsWithMe
 			}
 			catch (Exception e)
 			{
+				// The request was not queued, so no completion will delete its upload file.
+				if (_fileStore.FileExists(_request.UploadLocation.OriginalString))
+				{
+					_fileStore.DeleteFile(_request.UploadLocation.OriginalString);
+				}
 				ReportError(e.Message);
 			}
 		}

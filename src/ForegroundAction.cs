@@ -69,6 +69,7 @@ namespace CardsWithMe
 				HttpWebResponse resp = req.EndGetResponse(result) as HttpWebResponse;
 				if (resp.StatusCode != HttpStatusCode.OK)
 				{
+					resp.Close();
 					ReportError(resp.StatusDescription);
 					return;
 				}

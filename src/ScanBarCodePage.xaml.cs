@@ -76,6 +76,11 @@ namespace CardsWithMe
             catch (Exception e)
             {
                 D.Print(e.Message);
+                // No camera event will come, so the page goes back as when initialization fails.
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    NavigationService.GoBack();
+                }));
             }
         }
 
