@@ -200,7 +200,7 @@ namespace CardsWithMe
 
                     // The crop is a square whose side is half the preview height. At 640x480 it is
                     // 240x240, or 57600 bytes.
-                    _cropSize = new Size(_previewSize.Height / 2, _previewSize.Height / 2);
+                    _cropSize = new Size(_previewSize.Height / CropHeightFactor, _previewSize.Height / CropHeightFactor);
                     D.Print("Crop size: " + _cropSize);
                     _cropBuffer = new byte[(int)_cropSize.Width * (int)_cropSize.Height];
 
