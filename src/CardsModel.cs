@@ -70,9 +70,9 @@ namespace CardsWithMe {
 					D.Print("database created");
 					// add sample cards to a brand new database
 					for (int i = 3; i >=1; i--) {
-						Card remoteCard = Card.NewCard;
-						remoteCard.FrontImage = Helper.LoadContentBinaryFile("sample_card_"+i, "jpg");
-						Context.Cards.InsertOnSubmit(remoteCard);
+						Card sampleCard = Card.NewCard;
+						sampleCard.FrontImage = Helper.LoadContentBinaryFile("sample_card_"+i, "jpg");
+						Context.Cards.InsertOnSubmit(sampleCard);
 					}
 					Context.SubmitChanges();
 				}
