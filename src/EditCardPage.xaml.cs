@@ -78,14 +78,14 @@ namespace CardsWithMe
 
       ApplicationBar = new ApplicationBar();
 
-      ApplicationBarIconButton btn = new ApplicationBarIconButton(new Uri("/Images/appbar.save.rest.png", UriKind.Relative));
-      btn.Text = AppResources.SaveButton;
-      btn.Click += OnSaveClick;
-      ApplicationBar.Buttons.Add(btn);
-      ApplicationBarIconButton btn2 = new ApplicationBarIconButton(new Uri("/Images/appbar.cancel.rest.png", UriKind.Relative));
-      btn2.Text = AppResources.CancelButton;
-      btn2.Click += OnCancelClick;
-      ApplicationBar.Buttons.Add(btn2);
+      ApplicationBarIconButton saveButton = new ApplicationBarIconButton(new Uri("/Images/appbar.save.rest.png", UriKind.Relative));
+      saveButton.Text = AppResources.SaveButton;
+      saveButton.Click += OnSaveClick;
+      ApplicationBar.Buttons.Add(saveButton);
+      ApplicationBarIconButton cancelButton = new ApplicationBarIconButton(new Uri("/Images/appbar.cancel.rest.png", UriKind.Relative));
+      cancelButton.Text = AppResources.CancelButton;
+      cancelButton.Click += OnCancelClick;
+      ApplicationBar.Buttons.Add(cancelButton);
     }
 
     private void OnCameraCaptureTaskCompleted(object sender, PhotoResult args) {
