@@ -40,14 +40,12 @@ namespace CardsWithMe
 			{
 				com.google.zxing.MultiFormatWriter writer = new com.google.zxing.MultiFormatWriter();
 				
-				double lHeight = this.LayoutRoot.ActualHeight;
-				int requiredHeight = (int)((lHeight-this.Padding.Top)-this.Padding.Bottom);
-				double lWidth = this.LayoutRoot.ActualWidth;
-				int requiredWidth = (int)((lWidth-this.Padding.Left)-this.Padding.Right);
+				int requiredHeight = (int)(LayoutRoot.ActualHeight - Padding.Top - Padding.Bottom);
+				int requiredWidth = (int)(LayoutRoot.ActualWidth - Padding.Left - Padding.Right);
 				if (CodeFormat != "QR_CODE")
 				{
-					ByteMatrix encodedParent = writer.encode(BarCode, com.google.zxing.BarcodeFormat.valueOf(CodeFormat), 0, 0);
-					int minWidth = encodedParent.Width;
+					ByteMatrix minimalEncoded = writer.encode(BarCode, com.google.zxing.BarcodeFormat.valueOf(CodeFormat), 0, 0);
+					int minWidth = minimalEncoded.Width;
 					int defaultWidth = (int)Math.Ceiling(XDimension * XPpi);
 					requiredWidth = Math.Max(minWidth, Math.Min(requiredWidth, minWidth * defaultWidth));
 					D.Print("minWidth=" + minWidth + " width=" + requiredWidth);
